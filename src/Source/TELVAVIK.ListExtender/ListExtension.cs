@@ -151,7 +151,7 @@ namespace TELVAVIK.ListExtender
             // Add Header
             foreach (PdfHeader header in layout.Headers)
             {
-                Paragraph parHeader = new Paragraph(header.Text + Environment.NewLine, new Font(Font.FontFamily.HELVETICA, header.FontSize));
+                Paragraph parHeader = new Paragraph(header.Text + Environment.NewLine, new Font(Font.HELVETICA, header.FontSize));
                 parHeader.Alignment = header.Alignment;
 
                 if (header.Text != null && header.Text != "")
@@ -161,7 +161,7 @@ namespace TELVAVIK.ListExtender
             if (layout.Headers.Count > 0)
             {
                 PdfHeader header2 = layout.Headers[layout.Headers.Count - 1];
-                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.FontFamily.HELVETICA, header2.FontSize));
+                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, header2.FontSize));
                 doc.Add(br);
             }
             // Add table to doc
@@ -170,7 +170,7 @@ namespace TELVAVIK.ListExtender
             // Add Footer
             foreach (PdfFooter footer in layout.Footers)
             {
-                Paragraph parFooter = new Paragraph(footer.Text + Environment.NewLine, new Font(Font.FontFamily.HELVETICA, footer.FontSize));
+                Paragraph parFooter = new Paragraph(footer.Text + Environment.NewLine, new Font(Font.HELVETICA, footer.FontSize));
                 parFooter.Alignment = footer.Alignment;
 
                 if (footer.Text != null && footer.Text != "")
@@ -195,7 +195,7 @@ namespace TELVAVIK.ListExtender
             
             // HTML consumer (converts HTML Code to Command)
             Document doc = new Document();
-            var htmlparser = new HTMLWorker(doc);
+            var htmlparser = new HtmlWorker(doc);
 
             //adding PdfWriter to Document instance
             PdfWriter reportWriter = PdfWriter.GetInstance(doc, HttpContext.Current.Response.OutputStream);
@@ -243,7 +243,7 @@ namespace TELVAVIK.ListExtender
             // Add Header
             foreach (PdfHeader header in layout.Headers)
             {
-                Paragraph parHeader = new Paragraph(header.Text + Environment.NewLine, new Font(Font.FontFamily.HELVETICA, header.FontSize));
+                Paragraph parHeader = new Paragraph(header.Text + Environment.NewLine, new Font(Font.HELVETICA, header.FontSize));
                 parHeader.Alignment = header.Alignment;
 
                 if (header.Text != null && header.Text != "")
@@ -253,7 +253,7 @@ namespace TELVAVIK.ListExtender
             if (layout.Headers.Count > 0)
             {
                 PdfHeader header2 = layout.Headers[layout.Headers.Count - 1];
-                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.FontFamily.HELVETICA, header2.FontSize));
+                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, header2.FontSize));
                 doc.Add(br);
             }
             // Add table to doc
@@ -262,7 +262,7 @@ namespace TELVAVIK.ListExtender
             // Add Footer
             foreach (PdfFooter footer in layout.Footers)
             {
-                Paragraph parFooter = new Paragraph(footer.Text + Environment.NewLine, new Font(Font.FontFamily.HELVETICA, footer.FontSize));
+                Paragraph parFooter = new Paragraph(footer.Text + Environment.NewLine, new Font(Font.HELVETICA, footer.FontSize));
                 parFooter.Alignment = footer.Alignment;
 
                 if (footer.Text != null && footer.Text != "")
