@@ -27,6 +27,11 @@ namespace TELVAVIK.ListExtender.Tests
             public int Count { get; set; }
         }
 
+        public class ColouredRow : Row
+        {
+            public string Colour { get; set; }
+        }
+
         public class Mixed
         {
             public string Name { get; set; }
@@ -80,6 +85,19 @@ namespace TELVAVIK.ListExtender.Tests
             Assert.Equal(Csv, Rows.ExportToCsv().ToString());
         }
 
+        /// <summary>A value holding a comma, quote or line break is quoted; an item of a derived type keeps T's columns.</summary>
+        [Fact]
+        public void ExportToCsv_QuotesValuesAndKeepsTheHeaderColumns()
+        {
+            var list = new List<Row>
+            {
+                new Row { Name = "Pen, \"blue\"", Count = 1 },
+                new ColouredRow { Name = "Ink\r\nred", Count = 2, Colour = "red" }
+            };
+
+            Assert.Equal("Name,Count,\r\n\"Pen, \"\"blue\"\"\",1,\r\n\"Ink\r\nred\",2,\r\n", list.ExportToCsv().ToString());
+        }
+
         /// <summary>Job 2: the CSV in a file.</summary>
         [Fact]
         public void ExportToCsvFile_WritesTheCsvToTheFile()
@@ -123,6 +141,7 @@ namespace TELVAVIK.ListExtender.Tests
             Assert.Equal("application/pdf", HttpContext.Current.Response.ContentType);
             byte[] body = host.Body.ToArray();
             Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(body, 0, 5));
+            Assert.EndsWith("%%EOF\n", Encoding.ASCII.GetString(body));
             Assert.Contains("(Ink)Tj", Content(new PdfReader(body)));
         }
 

@@ -59,7 +59,7 @@ namespace TELVAVIK.ListExtender
 
             foreach (T item in list)
             {
-                System.Reflection.PropertyInfo[] props = item.GetType().GetProperties();
+                System.Reflection.PropertyInfo[] props = typeof(T).GetProperties();
                 for (int i = 0; i <= props.Length - 1; i++)
                 {
                     var prop = props[i];
@@ -68,7 +68,11 @@ namespace TELVAVIK.ListExtender
                         continue;
                     }
 
-                    sb.Append((prop.GetValue(item, null) ?? "") + ",");
+                    string value = (prop.GetValue(item, null) ?? "").ToString();
+                    if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
+                        value = "\"" + value.Replace("\"", "\"\"") + "\"";
+
+                    sb.Append(value + ",");
                 }
 
                 sb.Append("\r\n");
@@ -273,7 +277,7 @@ namespace TELVAVIK.ListExtender
             doc.Close();
 
 
-            HttpContext.Current.Response.Write(doc);
+            HttpContext.Current.Response.Flush();
             HttpContext.Current.Response.End();
         }
     }
