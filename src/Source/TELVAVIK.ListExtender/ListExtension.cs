@@ -59,7 +59,7 @@ namespace TELVAVIK.ListExtender
 
             foreach (T item in list)
             {
-                System.Reflection.PropertyInfo[] props = typeof(T).GetProperties();
+                System.Reflection.PropertyInfo[] props = propInfos;
                 for (int i = 0; i <= props.Length - 1; i++)
                 {
                     var prop = props[i];
