@@ -59,10 +59,9 @@ namespace TELVAVIK.ListExtender
 
             foreach (T item in list)
             {
-                System.Reflection.PropertyInfo[] props = propInfos;
-                for (int i = 0; i <= props.Length - 1; i++)
+                for (int i = 0; i <= propInfos.Length - 1; i++)
                 {
-                    var prop = props[i];
+                    var prop = propInfos[i];
                     if (!IsAllowedPropertyInfo(prop))
                     {
                         continue;
