@@ -140,14 +140,11 @@ namespace TELVAVIK.ListExtender
 
             foreach (T data in list)
             {
-                int column = 0;
-
                 //retrieving data of type T to output.
                 foreach (var prop in props)
                 {
                     //adding type T's data elements.
                     table.AddCell(new Phrase((prop.GetValue(data, null) ?? "").ToString(), plainFont));
-                    column++;
                 }
             }
 
@@ -232,14 +229,11 @@ namespace TELVAVIK.ListExtender
 
             foreach (T data in list)
             {
-                int column = 0;
-
                 //retrieving data of type T to output.
                 foreach (var prop in props)
                 {
                     //adding type T's data elements.
                     table.AddCell(new Phrase((prop.GetValue(data, null) ?? "").ToString(), plainFont));
-                    column++;
                 }
             }
 
