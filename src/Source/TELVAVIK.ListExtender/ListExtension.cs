@@ -290,14 +290,14 @@ namespace TELVAVIK.ListExtender
     {
         public string Text { get; set; }
         public int FontSize { get; set; } = 9;
-        public int Alignment { get; set; } = 1; // Center = 1
+        public int Alignment { get; set; } = Element.ALIGN_CENTER;
     }
 
     public class PdfFooter
     {
         public string Text { get; set; }
         public int FontSize { get; set; } = 6;
-        public int Alignment { get; set; } = 1; // Center = 1
+        public int Alignment { get; set; } = Element.ALIGN_CENTER;
     }
 
     #endregion
