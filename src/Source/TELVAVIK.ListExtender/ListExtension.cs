@@ -160,8 +160,8 @@ namespace TELVAVIK.ListExtender
 
             if (layout.Headers.Count > 0)
             {
-                PdfHeader header2 = layout.Headers[layout.Headers.Count - 1];
-                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, header2.FontSize));
+                PdfHeader lastHeader = layout.Headers[layout.Headers.Count - 1];
+                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, lastHeader.FontSize));
                 doc.Add(br);
             }
             // Add table to doc
@@ -249,8 +249,8 @@ namespace TELVAVIK.ListExtender
 
             if (layout.Headers.Count > 0)
             {
-                PdfHeader header2 = layout.Headers[layout.Headers.Count - 1];
-                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, header2.FontSize));
+                PdfHeader lastHeader = layout.Headers[layout.Headers.Count - 1];
+                Paragraph br = new Paragraph(Environment.NewLine, new Font(Font.HELVETICA, lastHeader.FontSize));
                 doc.Add(br);
             }
             // Add table to doc
