@@ -78,7 +78,7 @@ namespace TELVAVIK.ListExtender.Tests
             return float.Parse(name.Groups[1].Value, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>Job 1: the CSV as a StringBuilder.</summary>
+        /// <summary>The CSV as a StringBuilder.</summary>
         [Fact]
         public void ExportToCsv_ReturnsHeaderAndOneLinePerItem()
         {
@@ -98,7 +98,7 @@ namespace TELVAVIK.ListExtender.Tests
             Assert.Equal("Name,Count,\r\n\"Pen, \"\"blue\"\"\",1,\r\n\"Ink\r\nred\",2,\r\n", list.ExportToCsv().ToString());
         }
 
-        /// <summary>Job 2: the CSV in a file.</summary>
+        /// <summary>The CSV in a file.</summary>
         [Fact]
         public void ExportToCsvFile_WritesTheCsvToTheFile()
         {
@@ -108,7 +108,7 @@ namespace TELVAVIK.ListExtender.Tests
             File.Delete(path);
         }
 
-        /// <summary>Job 3: an A4 PDF file with the headers, the table and the footers.</summary>
+        /// <summary>An A4 PDF file with the headers, the table and the footers.</summary>
         [Fact]
         public void ExportToPdfFile_WritesHeadersTableAndFootersOnA4()
         {
@@ -128,7 +128,7 @@ namespace TELVAVIK.ListExtender.Tests
             }
         }
 
-        /// <summary>Job 4: the PDF streamed as a download into the current ASP.NET response.</summary>
+        /// <summary>The PDF streamed as a download into the current ASP.NET response.</summary>
         [Fact]
         public void ExportToPdfResponse_StreamsThePdfIntoTheResponse()
         {
